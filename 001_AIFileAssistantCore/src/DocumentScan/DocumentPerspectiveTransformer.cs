@@ -155,13 +155,13 @@ public static class DocumentPerspectiveTransformer
     }
 
     /// <summary>
-    /// 按模式对文档图像应用滤镜：Off 原样返回；Enhanced 提高饱和度、对比度与亮度并锐化；
+    /// 按模式对文档图像应用滤镜：Original 原样返回；Enhanced 提高饱和度、对比度与亮度并锐化；
     /// BlackAndWhite 输出高对比灰度；Grayscale 输出轻度增强对比的灰度。
     /// </summary>
     public static RgbImage ApplyFilter(DocumentFilterMode mode, RgbImage image)
     {
-        // Off returns the same instance rather than a copy.
-        if (mode == DocumentFilterMode.Off) return image;
+        // Original returns the same instance rather than a copy.
+        if (mode == DocumentFilterMode.Original) return image;
         // 复制像素数组，避免修改原图。
         var setedPixels = (int[])image.Argb.Clone();
         double LumaOf(int argb) =>

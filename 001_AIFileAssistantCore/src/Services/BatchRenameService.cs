@@ -54,7 +54,7 @@ public class BatchRenameService
                     newNameOnly = $"{pre}{orgNameOnly}{suf}{datePartForPS}";
                     break;
 
-                case BatchRenameMode.FindReplace:
+                case BatchRenameMode.Replace:
                     if (string.IsNullOrEmpty(config.FindText))
                     {
                         newNameOnly = orgNameOnly;
@@ -67,7 +67,7 @@ public class BatchRenameService
                     }
                     break;
 
-                case BatchRenameMode.RegexPattern:
+                case BatchRenameMode.Regex:
                     if (string.IsNullOrEmpty(config.RegexPattern))
                     {
                         newNameOnly = orgNameOnly;
@@ -89,7 +89,7 @@ public class BatchRenameService
                     }
                     break;
 
-                case BatchRenameMode.ChangeExtension:
+                case BatchRenameMode.Extension:
                     newNameOnly = orgNameOnly;
                     var ext = config.NewExtension?.Trim().TrimStart('.') ?? "";
                     // An empty extension removes the extension; "png" and ".png" both become

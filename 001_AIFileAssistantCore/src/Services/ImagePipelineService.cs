@@ -1,4 +1,5 @@
 using AIFileAssistant.Core.Imaging;
+using AIFileAssistant.Core.Utils;
 using SkiaSharp;
 
 namespace AIFileAssistant.Core.Services;

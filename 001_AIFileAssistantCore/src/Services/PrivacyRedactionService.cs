@@ -81,10 +81,10 @@ public class PrivacyRedactionService
                 SkiaImage.Save(bitmap, outputPath, SkiaImage.FormatFor(ext), 92);
 
                 results.Add(new ImageProcessResult(
-                    SourcePath: input,
+                    InputPath: input,
                     OutputPath: outputPath,
-                    OriginalSize: originalSize,
-                    NewSize: new FileInfo(outputPath).Length,
+                    InputBytes: originalSize,
+                    OutputBytes: new FileInfo(outputPath).Length,
                     Width: bitmap.Width,
                     Height: bitmap.Height,
                     Error: ""));

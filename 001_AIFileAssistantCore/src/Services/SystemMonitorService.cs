@@ -45,7 +45,7 @@ public class SystemMonitorService
 
         // 优先尝试读取物理内存，失败时退化到 GC 总可用量
         var mem = SystemMetrics.TryReadMemory();
-        var total = mem?.total ?? GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
+        var total = mem?.TotalBytes ?? GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
         // A non-positive total is reported as 0 so callers can treat 0 as unknown.
         if (total <= 0)
         {
@@ -54,9 +54,9 @@ public class SystemMonitorService
 
         return new SystemHardwareInfo(
             MachineName: Environment.MachineName,
-            OsDescription: osDesc,
+            OsVersion: osDesc,
             CpuName: cpuName,
-            LogicalCores: logicalCores,
+            CoreCount: logicalCores,
             TotalPhysicalMemoryBytes: total,
             Architecture: RuntimeInformation.OSArchitecture.ToString()
         );
@@ -87,10 +87,10 @@ public class SystemMonitorService
 
             // ----------------- 内存 -----------------
             var memory = SystemMetrics.TryReadMemory();
-            long totalMem = memory?.total ?? 0;
-            long availableMem = memory?.available ?? 0;
+            long totalMem = memory?.TotalBytes ?? 0;
+            long usedMem = memory?.UsedBytes ?? 0;
             double memPercent = totalMem > 0
-                ? ((double)availableMem / totalMem) * 100.0
+                ? ((double)usedMem / totalMem) * 100.0
                 : 0;
 
             // ----------------- 系统盘 -----------------
@@ -164,15 +164,15 @@ public class SystemMonitorService
 
             return new SystemResourceSnapshot(
                 CpuUsagePercent: Math.Round(cpuPercent, 1),
-                MemoryFreeBytes: availableMem,
+                MemoryUsedBytes: usedMem,
                 MemoryTotalBytes: totalMem,
                 MemoryUsagePercent: Math.Round(memPercent, 1),
                 DiskUsedBytes: usedDisk,
                 DiskTotalBytes: totalDisk,
                 DiskUsagePercent: Math.Round(diskPercent, 1),
-                NetworkSendBytesPerSec: netSend,
-                NetworkReceiveBytesPerSec: netRecv,
-                CollectedAt: DateTime.Now,
+                NetworkUploadSpeedBps: netSend,
+                NetworkDownloadSpeedBps: netRecv,
+                Timestamp: DateTime.Now,
                 CpuAvailable: cpuAvailable
             );
         });

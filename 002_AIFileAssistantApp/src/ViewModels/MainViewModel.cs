@@ -218,16 +218,16 @@ public class MainViewModel : ViewModelBase
         switch (CurrentDestination)
         {
             case NavigationDestination.CategoryDocuments:
-                foreach (var t in allTools.Where(t => t.Category == ToolCategory.DocumentProcessing)) FilteredTools.Add(t);
+                foreach (var t in allTools.Where(t => t.Category == ToolCategory.Documents)) FilteredTools.Add(t);
                 break;
             case NavigationDestination.CategoryEnhancement:
-                foreach (var t in allTools.Where(t => t.Category == ToolCategory.ImageEnhancement)) FilteredTools.Add(t);
+                foreach (var t in allTools.Where(t => t.Category == ToolCategory.Enhancement)) FilteredTools.Add(t);
                 break;
             case NavigationDestination.CategoryOrganization:
-                foreach (var t in allTools.Where(t => t.Category == ToolCategory.FileOrganization)) FilteredTools.Add(t);
+                foreach (var t in allTools.Where(t => t.Category == ToolCategory.Organization)) FilteredTools.Add(t);
                 break;
             case NavigationDestination.CategoryConversion:
-                foreach (var t in allTools.Where(t => t.Category == ToolCategory.ConversionUtilities)) FilteredTools.Add(t);
+                foreach (var t in allTools.Where(t => t.Category == ToolCategory.Conversion)) FilteredTools.Add(t);
                 break;
             default:
                 foreach (var t in allTools) FilteredTools.Add(t);
