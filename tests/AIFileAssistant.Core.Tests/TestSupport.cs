@@ -57,3 +57,13 @@ internal static class Command
         return stdout;
     }
 }
+
+/// <summary>Records progress reports as they are made (Progress&lt;T&gt; would post them later).</summary>
+internal sealed class Recorder<T> : IProgress<T>
+{
+    private readonly List<T> _reports = new();
+
+    public IReadOnlyList<T> Reports { get { lock (_reports) return _reports.ToList(); } }
+
+    public void Report(T value) { lock (_reports) _reports.Add(value); }
+}
