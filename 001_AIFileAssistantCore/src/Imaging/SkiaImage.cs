@@ -201,10 +201,36 @@ public static class SkiaImage
     {
         // Quality is clamped to 1..100 before encoding.
         quality = Math.Clamp(quality, 1, 100);
+        // Skia has no BMP encoder, so BMP is written here.
+        if (format == SKEncodedImageFormat.Bmp) return EncodeBmp(bitmap);
         using var image = SKImage.FromBitmap(bitmap);
         using var data = image.Encode(format, quality)
             ?? throw new InvalidOperationException($"编码为 {format} 失败。");
         return data.ToArray();
+    }
+
+    /// <summary>32 位未压缩 BMP：BITMAPFILEHEADER + BITMAPINFOHEADER + 自下而上的 BGRA 像素行。</summary>
+    private static byte[] EncodeBmp(SKBitmap bitmap)
+    {
+        var pixels = ReadPixels(bitmap);
+        int width = bitmap.Width, height = bitmap.Height, imageSize = width * height * 4;
+        using var stream = new MemoryStream(54 + imageSize);
+        using var writer = new BinaryWriter(stream);
+        writer.Write("BM"u8);
+        writer.Write(54 + imageSize); writer.Write(0); writer.Write(54);
+        writer.Write(40); writer.Write(width); writer.Write(height);
+        writer.Write((short)1); writer.Write((short)32); writer.Write(0); writer.Write(imageSize);
+        writer.Write(2835); writer.Write(2835); writer.Write(0); writer.Write(0);
+        for (int y = height - 1; y >= 0; y--)
+        {
+            for (int x = 0; x < width; x++)
+            {
+                var c = pixels[y * width + x];
+                writer.Write([c.Blue, c.Green, c.Red, c.Alpha]);
+            }
+        }
+        writer.Flush();
+        return stream.ToArray();
     }
 
     public static void Save(SKBitmap bitmap, string path, SKEncodedImageFormat format, int quality)
