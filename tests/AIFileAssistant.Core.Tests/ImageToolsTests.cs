@@ -46,6 +46,24 @@ public class ImageToolsTests
         if (extension is ".png" or ".bmp") Assert.Equal(before.GetPixel(9, 5), after.GetPixel(9, 5));
     }
 
+    [Theory]
+    [InlineData(ImageTargetFormat.Jpeg, 0xFF)]
+    [InlineData(ImageTargetFormat.Bmp, 0xFF)]
+    [InlineData(ImageTargetFormat.Png, 0)]
+    public async Task ConvertAsync_LaysTransparencyOnWhiteOnlyForFormatsWithoutAlpha(ImageTargetFormat format, byte cornerAlpha)
+    {
+        using var dir = new TempDir();
+        var input = Pictures.Draw(dir.File("logo.png"), 20, 20, SKColors.Transparent, c => Pictures.Rect(c, SKColors.Red, 5, 5, 15, 15));
+
+        var result = Assert.Single(await _service.ConvertAsync([input], format, 95, dir.Path));
+
+        using var converted = Pictures.Open(result.OutputPath);
+        var corner = converted.GetPixel(0, 0);
+        Assert.Equal(cornerAlpha, corner.Alpha);
+        if (cornerAlpha == 0xFF) Assert.True(corner.Red > 245 && corner.Green > 245 && corner.Blue > 245, corner.ToString());
+        Assert.True(converted.GetPixel(10, 10).Red > 240);
+    }
+
     [Fact]
     public async Task CompressAsync_ShrinksAndLimitsTheLongEdge_ButNeverGrowsAFile()
     {

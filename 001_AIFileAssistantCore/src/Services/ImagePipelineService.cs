@@ -63,7 +63,12 @@ public class ImagePipelineService
         => RunBatchAsync(inputPaths, outputDir, progress, cancellationToken, (bitmap, path) =>
         {
             var outPath = BuildOutputPath(path, outputDir, "_converted", ExtensionFor(format));
-            SkiaImage.Save(bitmap, outPath, EncoderFor(format), quality);
+            // JPEG and BMP keep no alpha, so the picture is laid on white first.
+            using var flat = format is ImageTargetFormat.Jpeg or ImageTargetFormat.Bmp
+                ? SkiaImage.Create(bitmap.Width, bitmap.Height, SKColors.White)
+                : null;
+            if (flat is not null) SkiaImage.Composite(bitmap, flat);
+            SkiaImage.Save(flat ?? bitmap, outPath, EncoderFor(format), quality);
             return outPath;
         });
 
