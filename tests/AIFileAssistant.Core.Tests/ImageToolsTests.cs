@@ -16,14 +16,6 @@ public class ImageToolsTests
                 Pictures.Rect(c, new SKColor((byte)(x * 7), (byte)(255 - x * 3), (byte)(x % 2 * 200)), x, 0, x + 2, height);
         });
 
-    private static byte[] Png(int width, int height, SKColor color)
-    {
-        using var bitmap = new SKBitmap(width, height);
-        bitmap.Erase(color);
-        using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
-        return data.ToArray();
-    }
-
     [Theory]
     [InlineData(ImageTargetFormat.Jpeg, ".jpg")]
     [InlineData(ImageTargetFormat.Png, ".png")]
@@ -135,8 +127,9 @@ public class ImageToolsTests
     {
         using var dir = new TempDir();
         var input = Pictures.Draw(dir.File("photo.png"), 200, 200, SKColors.White);
+        var mark = File.ReadAllBytes(Pictures.Draw(dir.File("mark.png"), 40, 40, SKColors.Red));
 
-        var result = Assert.Single(await _service.ApplyWatermarkAsync([input], Png(40, 40, SKColors.Red), WatermarkPosition.BottomRight, 1f, dir.Path));
+        var result = Assert.Single(await _service.ApplyWatermarkAsync([input], mark, WatermarkPosition.BottomRight, 1f, dir.Path));
 
         using var marked = Pictures.Open(result.OutputPath);
         Assert.Equal(SKColors.Red, marked.GetPixel(150, 150));
