@@ -81,6 +81,46 @@ public class DocumentScanTests
     }
 
     [Fact]
+    public void QuadFromHull_ClosesTheRing_WhenItsEndsMeetNearACorner()
+    {
+        // Convex hulls start at the leftmost point; the last point, (0.11, 0.52), lies close beside it.
+        var hull = new List<Point2D> { new(0.1, 0.5), new(0.5, 0.1), new(0.9, 0.5), new(0.5, 0.9), new(0.11, 0.52) };
+
+        var quad = PolygonGeometry.QuadFromHull(hull, 0.02);
+
+        Assert.NotNull(quad);
+        Assert.Equal(new DocPoint[] { new(0.1, 0.5), new(0.5, 0.1), new(0.9, 0.5), new(0.5, 0.9) }.OrderBy(p => (p.X, p.Y)),
+            quad.Vertices().OrderBy(p => (p.X, p.Y)));
+    }
+
+    [Fact]
+    public void SegmentationPass_HullCoversALargeRegionWhole()
+    {
+        // A 1200 × 850 page in a 1400 × 1050 frame, the largest working image the detector uses.
+        var pixels = new float[1400 * 1050];
+        for (var i = 0; i < pixels.Length; i++)
+            pixels[i] = i % 1400 is >= 100 and < 1300 && i / 1400 is >= 100 and < 950 ? 220 : 30;
+
+        var largest = QuadrangleExtractor.SegmentationPass(new GrayImage(1400, 1050, pixels))[0];
+
+        Assert.InRange(largest.BboxWidth, 0.84, 0.87);
+        Assert.InRange(largest.BboxHeight, 0.79, 0.82);
+    }
+
+    [Fact]
+    public void GrayImage_OtsuOnAHugeBrightImage_AndProfileOfABandAtTheBottomEdge()
+    {
+        var pixels = new float[3000 * 3000];
+        Array.Fill(pixels, 255f);
+        Array.Fill(pixels, 40f, 0, 250_000);
+        Array.Fill(pixels, 200f, 250_000, 250_000);
+        var bottom = new DocumentQuad(new(0, 0.999), new(1, 0.999), new(1, 1), new(0, 1));
+
+        Assert.Equal(40, new GrayImage(3000, 3000, pixels).OtsuThreshold());
+        Assert.Null(new GrayImage(10, 10, new float[100]).ColumnStdProfile(bottom));
+    }
+
+    [Fact]
     public void Page_ReprocessAndRotateClockwise()
     {
         var image = new RgbImage(40, 20, Enumerable.Range(0, 800).Select(i => unchecked((int)0xFF000000) | (i % 40 * 6 << 16) | 0x80).ToArray());
@@ -125,6 +165,17 @@ public class DocumentScanTests
                 break;
         }
         Assert.Equal(unchecked((int)0xFF_C8_64_32), image.Argb[14]);
+    }
+
+    [Fact]
+    public void ApplyFilter_EnhancedSharpensAnEdge()
+    {
+        var argb = Enumerable.Range(0, 36).Select(i => i % 6 < 3 ? unchecked((int)0xFF_50_50_50) : unchecked((int)0xFF_A0_A0_A0)).ToArray();
+
+        var filtered = DocumentPerspectiveTransformer.ApplyFilter(DocumentFilterMode.Enhanced, new RgbImage(6, 6, argb)).Argb;
+
+        Assert.True((filtered[15] & 0xFF) > (filtered[17] & 0xFF), "the bright side of the edge should stand out");
+        Assert.True((filtered[14] & 0xFF) < (filtered[12] & 0xFF), "the dark side of the edge should sink");
     }
 
     [Fact]

@@ -123,6 +123,30 @@ public class FileToolsTests
     }
 
     [Fact]
+    public async Task FileSplitter_EndsWhenTheSourceShrinksWhileItIsSplit()
+    {
+        using var dir = new TempDir();
+        var source = dir.File("data.bin");
+        File.WriteAllBytes(source, new byte[300_000]);
+        var shrink = new OnReport(_ =>
+        {
+            using var stream = new FileStream(source, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
+            if (stream.Length > 70_000) stream.SetLength(70_000);
+        });
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+
+        var manifest = await new FileSplitterService().SplitFileAsync(new FileSplitConfig(source, dir.File("parts"), 100_000), shrink, timeout.Token);
+
+        Assert.Equal(70_000, Assert.Single(manifest.Parts).PartSizeBytes);
+        Assert.Equal(1, manifest.TotalParts);
+    }
+
+    private sealed class OnReport(Action<double> action) : IProgress<double>
+    {
+        public void Report(double value) => action(value);
+    }
+
+    [Fact]
     public async Task FileSplitter_RejectsEmptyFileAndMissingPart()
     {
         using var dir = new TempDir();

@@ -57,23 +57,30 @@ public class ImageToolsTests
     }
 
     [Fact]
-    public async Task CompressAsync_ShrinksAndLimitsTheLongEdge_ButNeverGrowsAFile()
+    public async Task CompressAsync_ShrinksAndLimitsTheLongEdge_ButNeverGrowsAFileItKeepsAsIs()
     {
         using var dir = new TempDir();
         var random = new Random(7);
-        var noisy = Pictures.Draw(dir.File("noisy.jpg"), 400, 300, SKColors.Gray, c =>
+        string Noisy(string name, int width, int height, int quality) => Pictures.Draw(dir.File(name), width, height, SKColors.Gray, c =>
         {
             for (var i = 0; i < 4000; i++)
-                Pictures.Rect(c, new SKColor((uint)random.Next() | 0xFF000000), random.Next(400), random.Next(300), random.Next(400), random.Next(300));
-        }, SKEncodedImageFormat.Jpeg, 100);
+                Pictures.Rect(c, new SKColor((uint)random.Next() | 0xFF000000), random.Next(width), random.Next(height), random.Next(width), random.Next(height));
+        }, SKEncodedImageFormat.Jpeg, quality);
+        var noisy = Noisy("noisy.jpg", 400, 300, 100);
         var flat = Pictures.Draw(dir.File("flat.jpg"), 64, 64, SKColors.Teal, null, SKEncodedImageFormat.Jpeg, 5);
+        var coarse = Noisy("coarse.jpg", 300, 300, 5); // re-encoded at 200 × 200, it comes out larger
+        var gif = dir.File("checkers.gif");
+        Command.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "color=white:s=200x150,format=gray,geq=lum='255*mod(X+Y\\,2)'", "-frames:v", "1", gif);
 
-        var results = await _service.CompressAsync([noisy, flat], 40, 200, dir.File("out"));
+        var results = await _service.CompressAsync([noisy, flat, coarse, gif], 40, 200, dir.File("out"));
 
         Assert.True(results[0].OutputBytes < results[0].InputBytes);
         Assert.Equal((200, 150), (results[0].Width, results[0].Height));
         Assert.Equal(dir.File("out/flat_compressed.jpg"), results[1].OutputPath);
         Assert.Equal(File.ReadAllBytes(flat), File.ReadAllBytes(results[1].OutputPath));
+        Assert.Equal((200, 200), (results[2].Width, results[2].Height));
+        Assert.Equal(dir.File("out/checkers_compressed.jpg"), results[3].OutputPath);
+        Assert.Equal([0xFF, 0xD8], File.ReadAllBytes(results[3].OutputPath)[..2]);
     }
 
     [Theory]

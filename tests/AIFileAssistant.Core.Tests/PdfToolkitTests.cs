@@ -63,12 +63,14 @@ public class PdfToolkitTests
         var segments = _service.Split(doc, "1，2-3", dir.File("parts"));
         var all = _service.Split(doc, "all", dir.File("pages"));
         var bad = _service.Split(doc, "4", dir.File("bad"));
+        var spaced = _service.Split(doc, "2 — 3", dir.File("spaced"));
 
         Assert.Equal(new[] { dir.File("parts/doc_p1.pdf"), dir.File("parts/doc_p2-3.pdf") }, segments.Select(r => r.OutputPath));
         Assert.Equal(new double[] { 144, 216 }, PageWidths(segments[1].OutputPath!));
         Assert.Equal(3, all.Count);
         Assert.Equal(new double[] { 216 }, PageWidths(dir.File("pages/doc_p3.pdf")));
         Assert.False(Assert.Single(bad).Success);
+        Assert.Equal(dir.File("spaced/doc_p2-3.pdf"), Assert.Single(spaced).OutputPath);
     }
 
     [Fact]
@@ -138,6 +140,7 @@ public class PdfToolkitTests
     [InlineData("-3", new[] { 1, 2, 3 })]
     [InlineData("8-end", new[] { 8, 9, 10 })]
     [InlineData("1，2；4—5 9", new[] { 1, 2, 4, 5, 9 })]
+    [InlineData("2 - 4, 7", new[] { 2, 3, 4, 7 })]
     [InlineData(" ", new[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 })]
     public void ParsePageRange_Accepts(string expression, int[] pages) =>
         Assert.Equal(pages, PdfToolkitService.ParsePageRange(expression, 10));

@@ -36,6 +36,25 @@ public class VideoTests
     }
 
     [Fact]
+    public async Task ConvertAsync_CancelStopsFfmpeg()
+    {
+        using var dir = new TempDir();
+        var silence = dir.File("silence.flac");
+        Command.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "anullsrc=r=44100:cl=mono", "-t", "3600", "-c:a", "flac", silence);
+        var output = dir.File("silence.mp3");
+        long Written() => File.Exists(output) ? new FileInfo(output).Length : 0;
+        using var cancel = new CancellationTokenSource();
+
+        var result = await new VideoConvertService().ConvertAsync(silence, output, new VideoConvertOptions(VideoConvertTarget.Mp3), _ => cancel.Cancel(), cancel.Token);
+        await Task.Delay(300);
+        var afterCancel = Written();
+        await Task.Delay(700);
+
+        Assert.Equal("已取消", result.Error);
+        Assert.Equal(afterCancel, Written());
+    }
+
+    [Fact]
     public async Task RunBatchAsync_WritesSlimmedMp4NoTallerThanTheTier()
     {
         using var dir = new TempDir();

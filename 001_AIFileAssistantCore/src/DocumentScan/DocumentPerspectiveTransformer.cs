@@ -221,7 +221,7 @@ public static class DocumentPerspectiveTransformer
     }
 
     /// <summary>
-    /// 反锐化掩模：按模糊后亮度与原亮度之差就地调整各通道。
+    /// 反锐化掩模：按原亮度与模糊后亮度之差就地调整各通道。
     /// </summary>
     private static void ApplyUnsharpMask(int width, int height, int[] argb, float radius, float intensity)
     {
@@ -236,7 +236,7 @@ public static class DocumentPerspectiveTransformer
                 int i = y * width + x;
                 int c = argb[i];
                 float luma = 0.299f * ((c >> 16) & 0xff) + 0.587f * ((c >> 8) & 0xff) + 0.114f * (c & 0xff);
-                float delta = (blur[x, y] - luma) * intensity;
+                float delta = (luma - blur[x, y]) * intensity;
                 int Adjust(int shift) => Math.Clamp((int)(((c >> shift) & 0xff) + delta), 0, 255);
                 argb[i] = unchecked((int)0xff000000) | (Adjust(16) << 16) | (Adjust(8) << 8) | Adjust(0);
             }

@@ -109,12 +109,16 @@ public static class PolygonGeometry
         // A hull of under four points cannot give a quad.
         if (hull.Count < 4) return null;
         double eps = epsilonFactor * Perimeter(hull);
+        // The hull is a closed ring, so it is simplified with its first point repeated at the end,
+        // and that repeat is dropped again; neighbouring end points are then not both kept.
+        var ring = hull.Append(hull[0]).ToList();
         // Epsilon grows by 1.5 per attempt, so eight attempts reach about 17 times the starting
         // tolerance; a wider tolerance never brings back points, so fewer than four means four
         // cannot be had.
         for (int iter = 0; iter < 8; iter++)
         {
-            var approx = ApproxPolyDP(hull, eps);
+            var approx = ApproxPolyDP(ring, eps);
+            approx.RemoveAt(approx.Count - 1);
             if (approx.Count == 4) return ToDocumentQuad(approx);
             if (approx.Count < 4) return null;
             eps *= 1.5;

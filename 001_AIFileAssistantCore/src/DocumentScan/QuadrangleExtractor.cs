@@ -258,10 +258,19 @@ public static class QuadrangleExtractor
             Count++;
             if (x < MinX) MinX = x; if (x > MaxX) MaxX = x;
             if (y < MinY) MinY = y; if (y > MaxY) MaxY = y;
-            // Only even-coordinate pixels are kept as points, capped at 40,000, to bound hull
-            // cost; Count still counts every pixel.
-            if ((x & 1) == 0 && (y & 1) == 0 && Points.Count < 40_000)
+            // Only even-coordinate pixels are kept as points; at 40,000 they are cut down to their
+            // convex hull, which bounds hull cost and loses no hull vertex. Count still counts
+            // every pixel.
+            if ((x & 1) == 0 && (y & 1) == 0)
+            {
                 Points.Add(new Point2D(x, y));
+                if (Points.Count >= 40_000)
+                {
+                    var hull = PolygonGeometry.ConvexHull(Points);
+                    Points.Clear();
+                    Points.AddRange(hull);
+                }
+            }
         }
     }
 

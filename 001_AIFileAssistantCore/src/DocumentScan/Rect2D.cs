@@ -153,7 +153,7 @@ public sealed class GrayImage
         var hist = Histogram();
         int total = Pixels.Length;
         double sumAll = 0;
-        for (int i = 0; i < 256; i++) sumAll += i * hist[i];
+        for (int i = 0; i < 256; i++) sumAll += (double)i * hist[i];
         double sumBack = 0;
         long wBack = 0;
         double bestVar = 0; int threshold = 0;
@@ -165,7 +165,7 @@ public sealed class GrayImage
             long wFore = total - wBack;
             // Once every pixel is in the background no split is left, and the loop stops.
             if (wFore == 0) break;
-            sumBack += t * hist[t];
+            sumBack += (double)t * hist[t];
             double mb = sumBack / wBack;
             double mf = (sumAll - sumBack) / wFore;
             double between = (double)wBack * wFore * (mb - mf) * (mb - mf);
@@ -211,7 +211,7 @@ public sealed class GrayImage
         int r0 = Math.Clamp((int)(ySub0 * rows), 0, rows - 1);
         // Forcing r1 at least two rows past r0 can only fail near the bottom edge, which the check
         // below catches.
-        int r1 = Math.Clamp((int)(ySub1 * rows), r0 + 2, rows);
+        int r1 = Math.Min(Math.Max((int)(ySub1 * rows), r0 + 2), rows);
         if (r1 - r0 <= 1) return null;
 
         int visible = r1 - r0;

@@ -101,9 +101,8 @@ public class FileSplitterService
                     // left in the file, so no part overshoots chunkSize.
                     int toRead = (int)Math.Min(buffer.Length, Math.Min(chunkSize - bytesWrittenInCurrentPart, totalSize - totalBytesRead));
                     int bytesRead = await sourceStream.ReadAsync(buffer.AsMemory(0, toRead), cancellationToken);
-                    // If the file shrinks while being read, a zero read ends this part. The outer
-                    // loop would then open further empty parts, because totalBytesRead never
-                    // reaches totalSize.
+                    // If the file shrinks while being read, a zero read ends this part, and the
+                    // short part then ends the split below.
                     if (bytesRead == 0) break;
 
                     // 写入当前分卷
@@ -135,6 +134,8 @@ public class FileSplitterService
             }
 
             partIndex++;
+            // Only the source running out leaves a part short, so no further part is opened.
+            if (bytesWrittenInCurrentPart < chunkSize) break;
         }
 
         masterSha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);

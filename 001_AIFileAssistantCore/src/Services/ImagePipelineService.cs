@@ -99,12 +99,12 @@ public class ImagePipelineService
                 }
                 var outPath = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(path) + "_compressed" + ext);
                 SkiaImage.Save(source, outPath, SkiaImage.FormatFor(ext), quality);
-                // 压缩后若反而更大则保留原文件拷贝
+                // 格式与尺寸未变时，压缩后若反而更大则保留原文件拷贝
                 var outLen = new FileInfo(path).Length;
                 // The size check runs against the source file on disk, not the decoded bitmap. If
-                // re-encoding didn't shrink it, the original bytes are copied over the output and
-                // the new extension is kept.
-                if (new FileInfo(outPath).Length >= outLen)
+                // re-encoding in the same format at the same size didn't shrink it, the original
+                // bytes are copied over the output.
+                if (scaled is null && ext == Path.GetExtension(path).ToLowerInvariant() && new FileInfo(outPath).Length >= outLen)
                 {
                     File.Copy(path, outPath, overwrite: true);
                 }

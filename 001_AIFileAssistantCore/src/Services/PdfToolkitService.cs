@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -24,12 +25,13 @@ public class PdfToolkitService
             return Enumerable.Range(1, pageCount).ToList();
 
         // 支持中英文分隔符与全角连字。
-        var normalized = expression
+        // Spaces around a dash belong to the range, so they go before spaces become separators.
+        var normalized = Regex.Replace(expression
             .Replace('，', ',')
             .Replace('；', ',')
             .Replace(';', ',')
             .Replace('—', '-')
-            .Replace('–', '-')
+            .Replace('–', '-'), @"\s*-\s*", "-")
             .Replace(' ', ',');
 
         // Duplicates and order are kept as typed, so "3,1,3" gives [3,1,3]. Callers that need
@@ -213,12 +215,12 @@ public class PdfToolkitService
 
     private static List<(string Suffix, List<int> Pages)> BuildSegments(string expression, int pageCount)
     {
-        // Dashes are left as they are, so each range stays whole as one segment. Full-width dashes
-        // are normalized later inside ParsePageRange.
-        var normalized = (expression ?? "")
+        // Dashes are left as they are, so each range stays whole as one segment, spaces around them
+        // included. Full-width dashes are normalized later inside ParsePageRange.
+        var normalized = Regex.Replace((expression ?? "")
             .Replace('，', ',')
             .Replace('；', ',')
-            .Replace(';', ',')
+            .Replace(';', ','), @"\s*([-—–])\s*", "$1")
             .Replace(' ', ',');
 
         var segments = new List<(string, List<int>)>();

@@ -63,7 +63,7 @@ public class StartupItemsService
         }
 
         // 本工具记录的已禁用注册表项
-        foreach (DisabledEntry entry in LoadDisabled())
+        foreach (DisabledEntry entry in LoadDisabled() ?? [])
         {
             result.Add(new StartupItem(
                 Id: $"disabled|{entry.KeyPath}|{entry.Name}",
@@ -125,7 +125,12 @@ public class StartupItemsService
 
     private async Task<bool> ToggleRegistryItemAsync(StartupItem item, bool enable)
     {
+        // An unreadable store is not rewritten, so its records are never lost.
         var disabled = LoadDisabled();
+        if (disabled is null)
+        {
+            return false;
+        }
 
         if (!enable)
         {
@@ -135,8 +140,8 @@ public class StartupItemsService
                 return false;
             }
 
-            // The registry value is deleted before the record is saved; if saving then fails,
-            // SaveDisabled swallows the error and the command exists nowhere.
+            // The registry value is deleted before the record is saved; if saving then fails, the
+            // value is written back and the disable reports failure.
             bool removed = await WindowsRegistryQuery.DeleteValueAsync(keyPath, name);
             if (!removed)
             {
@@ -147,7 +152,11 @@ public class StartupItemsService
             // one entry, holding the latest command.
             disabled.RemoveAll(d => d.KeyPath == keyPath && d.Name == name);
             disabled.Add(new DisabledEntry(keyPath, name, item.Command, item.Type));
-            SaveDisabled(disabled);
+            if (!SaveDisabled(disabled))
+            {
+                await WindowsRegistryQuery.SetStringValueAsync(keyPath, name, item.Command);
+                return false;
+            }
             return true;
         }
 
@@ -250,7 +259,7 @@ public class StartupItemsService
         }
     }
 
-    private List<DisabledEntry> LoadDisabled()
+    private List<DisabledEntry>? LoadDisabled()
     {
         try
         {
@@ -260,17 +269,17 @@ public class StartupItemsService
             }
 
             string json = File.ReadAllText(_disabledStorePath);
-            // A literal "null" file yields an empty list; unreadable or malformed files also
-            // return empty, so those records are no longer listed.
+            // A literal "null" file yields an empty list; unreadable or malformed files return
+            // null, so those records are not listed and not overwritten.
             return System.Text.Json.JsonSerializer.Deserialize<List<DisabledEntry>>(json) ?? [];
         }
         catch
         {
-            return [];
+            return null;
         }
     }
 
-    private void SaveDisabled(List<DisabledEntry> entries)
+    private bool SaveDisabled(List<DisabledEntry> entries)
     {
         try
         {
@@ -283,10 +292,12 @@ public class StartupItemsService
             string json = System.Text.Json.JsonSerializer.Serialize(entries, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
             // Overwrites the whole file with the given list; entries not in the list are lost.
             File.WriteAllText(_disabledStorePath, json);
+            return true;
         }
         catch
         {
-            // 写入失败时忽略
+            // 写入失败时返回 false
+            return false;
         }
     }
 

@@ -243,6 +243,11 @@ public class VideoConvertService
         };
         foreach (var a in arguments) startInfo.ArgumentList.Add(a);
         using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("无法启动 ffmpeg 进程");
+        // Cancelling ends the whole ffmpeg process tree, so nothing goes on writing the output.
+        using var cancelRegistration = cancellationToken.Register(() =>
+        {
+            try { process.Kill(entireProcessTree: true); } catch { }
+        });
         var error = new StringBuilder();
         // stdout and stderr are drained at the same time, so the child process cannot stall on a
         // full pipe while WaitForExitAsync is pending.
