@@ -55,7 +55,10 @@ public class BackgroundSegmentationTests
     public async Task MissingModel_IsReportedWithoutThrowing()
     {
         using var dir = new TempDir();
-        using var service = new BackgroundSegmentationService(dir.File("absent.onnx"));
+        var model = dir.File("u2netp.onnx");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "models", "u2netp.onnx"), model);
+        using var service = new BackgroundSegmentationService(model);
+        File.Delete(model); // gone after the service found it
 
         var result = await service.RemoveBackgroundAsync(Subject(dir), dir.Path);
 

@@ -141,7 +141,7 @@ public static class SkiaImage
         var dst = new SKBitmap(source.Info);
         using var canvas = new SKCanvas(dst);
         using var image = SKImage.FromBitmap(source);
-        var filter = SKImageFilter.CreateBlur(sigma, sigma);
+        using var filter = SKImageFilter.CreateBlur(sigma, sigma);
         using var paint = new SKPaint { ImageFilter = filter };
         canvas.DrawImage(image, 0, 0, SKSamplingOptions.Default, paint);
         return dst;

@@ -45,7 +45,7 @@ public class BackgroundSegmentationService : IDisposable
 
     public BackgroundSegmentationService(string? modelPath = null)
     {
-        _modelPath = modelPath ?? LocateModel(null);
+        _modelPath = LocateModel(modelPath);
     }
 
     public string? ModelPath => _modelPath;

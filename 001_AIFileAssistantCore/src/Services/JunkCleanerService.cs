@@ -29,8 +29,8 @@ public class JunkCleanerService
         IProgress<string>? stepProgress = null,
         CancellationToken cancellationToken = default)
     {
-        // The whole scan runs on a pool thread; the token is checked only before the work starts,
-        // so a scan already running ignores cancellation.
+        // The whole scan runs on a pool thread; the token is checked before the work starts and
+        // before each later step, so a running scan stops at the next step.
         return await Task.Run(() =>
         {
             // Collects every file found by all steps; totals are computed from it only after all
@@ -51,10 +51,12 @@ public class JunkCleanerService
             if (!string.IsNullOrEmpty(winDir))
             {
                 var winTemp = Path.Combine(winDir, "Temp");
+                cancellationToken.ThrowIfCancellationRequested();
                 stepProgress?.Report("正在扫描系统级临时目录...");
                 ScanDirectory(winTemp, JunkCategoryType.TempFiles, JunkSafetyLevel.SafeToClean, "系统运行临时文件", items);
 
                 var winUpdateCache = Path.Combine(winDir, "SoftwareDistribution", "Download");
+                cancellationToken.ThrowIfCancellationRequested();
                 stepProgress?.Report("正在扫描 Windows 更新补丁下载缓存...");
                 // Patch downloads are nested in subfolders, hence the extra depth.
                 ScanDirectory(winUpdateCache, JunkCategoryType.WindowsUpdate, JunkSafetyLevel.SafeToClean, "已安装的历史更新安装包", items, maxDepth: 2);
@@ -66,11 +68,13 @@ public class JunkCleanerService
             {
                 // 崩溃转储 .dmp
                 var crashDumps = Path.Combine(localAppData, "CrashDumps");
+                cancellationToken.ThrowIfCancellationRequested();
                 stepProgress?.Report("正在扫描程序崩溃转储...");
                 ScanDirectory(crashDumps, JunkCategoryType.SystemLogsAndDumps, JunkSafetyLevel.SafeToClean, "崩溃转储文件 (.dmp)", items);
 
                 // 缩略图缓存 thumbcache_*.db
                 var explorerCache = Path.Combine(localAppData, "Microsoft", "Windows", "Explorer");
+                cancellationToken.ThrowIfCancellationRequested();
                 stepProgress?.Report("正在扫描缩略图缓存...");
                 // Thumbnail files are added without the two-hour age filter that ScanDirectory
                 // applies.
@@ -100,6 +104,7 @@ public class JunkCleanerService
                 }
 
                 // 浏览器网络缓存 (Chrome / Edge)
+                cancellationToken.ThrowIfCancellationRequested();
                 stepProgress?.Report("正在扫描浏览器网络缓存...");
                 var chromeCache = Path.Combine(localAppData, "Google", "Chrome", "User Data", "Default", "Cache", "Cache_Data");
                 // Browser caches are marked ReviewNeeded, so they count toward ReviewNeededBytes
@@ -115,6 +120,7 @@ public class JunkCleanerService
             if (!string.IsNullOrEmpty(userPath))
             {
                 var downloads = Path.Combine(userPath, "Downloads");
+                cancellationToken.ThrowIfCancellationRequested();
                 stepProgress?.Report("正在扫描下载目录遗留安装包...");
                 if (Directory.Exists(downloads))
                 {

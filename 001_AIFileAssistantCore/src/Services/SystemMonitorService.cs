@@ -31,6 +31,10 @@ public class SystemMonitorService
     /// </summary>
     private static readonly object CpuGate = new();
     /// <summary>
+    /// Serializes reading the network counters and replacing their baseline in the same way.
+    /// </summary>
+    private static readonly object NetworkGate = new();
+    /// <summary>
     /// Keyed by PID; entries for processes absent from the latest scan are removed at the end of
     /// GetTopProcesses.
     /// </summary>
@@ -123,44 +127,47 @@ public class SystemMonitorService
             // ----------------- 网络（实时速率） -----------------
             long netSend = 0;
             long netRecv = 0;
-            try
+            lock (NetworkGate)
             {
-                long currentSent = 0;
-                long currentReceived = 0;
-
-                // Loopback adapters and adapters that are not up are excluded; counters are summed
-                // over the rest.
-                var nics = NetworkInterface.GetAllNetworkInterfaces()
-                    .Where(ni =>
-                        ni.OperationalStatus == OperationalStatus.Up &&
-                        ni.NetworkInterfaceType != NetworkInterfaceType.Loopback);
-
-                foreach (var ni in nics)
+                try
                 {
-                    var stats = ni.GetIPv4Statistics();
-                    currentSent += stats.BytesSent;
-                    currentReceived += stats.BytesReceived;
+                    long currentSent = 0;
+                    long currentReceived = 0;
+
+                    // Loopback adapters and adapters that are not up are excluded; counters are summed
+                    // over the rest.
+                    var nics = NetworkInterface.GetAllNetworkInterfaces()
+                        .Where(ni =>
+                            ni.OperationalStatus == OperationalStatus.Up &&
+                            ni.NetworkInterfaceType != NetworkInterfaceType.Loopback);
+
+                    foreach (var ni in nics)
+                    {
+                        var stats = ni.GetIPv4Statistics();
+                        currentSent += stats.BytesSent;
+                        currentReceived += stats.BytesReceived;
+                    }
+
+                    var now = DateTime.UtcNow;
+                    var secondsPassed = (now - _lastNetworkSample).TotalSeconds;
+
+                    // No rate on the first call (no previous totals) or when samples are under 0.3 s
+                    // apart, but the baseline is still updated below. Example: 3,000,000 more bytes
+                    // over 2 s gives 1,500,000 B/s.
+                    if (secondsPassed > 0.3 && _lastBytesSent > 0)
+                    {
+                        // Math.Max clamps to 0 when totals drop, e.g. after an adapter goes down
+                        // between samples.
+                        netSend = (long)Math.Max(0, (currentSent - _lastBytesSent) / secondsPassed);
+                        netRecv = (long)Math.Max(0, (currentReceived - _lastBytesReceived) / secondsPassed);
+                    }
+
+                    _lastBytesSent = currentSent;
+                    _lastBytesReceived = currentReceived;
+                    _lastNetworkSample = now;
                 }
-
-                var now = DateTime.UtcNow;
-                var secondsPassed = (now - _lastNetworkSample).TotalSeconds;
-
-                // No rate on the first call (no previous totals) or when samples are under 0.3 s
-                // apart, but the baseline is still updated below. Example: 3,000,000 more bytes
-                // over 2 s gives 1,500,000 B/s.
-                if (secondsPassed > 0.3 && _lastBytesSent > 0)
-                {
-                    // Math.Max clamps to 0 when totals drop, e.g. after an adapter goes down
-                    // between samples.
-                    netSend = (long)Math.Max(0, (currentSent - _lastBytesSent) / secondsPassed);
-                    netRecv = (long)Math.Max(0, (currentReceived - _lastBytesReceived) / secondsPassed);
-                }
-
-                _lastBytesSent = currentSent;
-                _lastBytesReceived = currentReceived;
-                _lastNetworkSample = now;
+                catch { }
             }
-            catch { }
 
             return new SystemResourceSnapshot(
                 CpuUsagePercent: Math.Round(cpuPercent, 1),
@@ -273,7 +280,8 @@ public class SystemMonitorService
         {
             // Ends the whole process tree; an unknown PID, denied access or an already exited
             // process makes this return false.
-            Process.GetProcessById(pid).Kill(entireProcessTree: true);
+            using var process = Process.GetProcessById(pid);
+            process.Kill(entireProcessTree: true);
             return true;
         }
         catch

@@ -145,11 +145,11 @@ public class SystemTweaksService
                 string iconCachePath = Path.Combine(localAppData, "IconCache.db");
 
                 // 删除残余的小图标及大图标缓存
+                bool allDeleted = true;
                 if (File.Exists(iconCachePath))
                 {
-                    // Files in use are skipped silently; the method still returns true even if
-                    // nothing was deleted.
-                    try { File.Delete(iconCachePath); } catch { }
+                    // Files in use are skipped, and the method then returns false.
+                    try { File.Delete(iconCachePath); } catch { allDeleted = false; }
                 }
 
                 string explorerCachePath = Path.Combine(localAppData, "Microsoft", "Windows", "Explorer");
@@ -158,10 +158,10 @@ public class SystemTweaksService
                     var cacheFiles = Directory.EnumerateFiles(explorerCachePath, "iconcache_*.db");
                     foreach (var file in cacheFiles)
                     {
-                        try { File.Delete(file); } catch { }
+                        try { File.Delete(file); } catch { allDeleted = false; }
                     }
                 }
-                return true;
+                return allDeleted;
             }
             catch
             {

@@ -166,9 +166,9 @@ public class VideoConvertService
         {
             var runner = _runner ?? RunFfmpegAsync;
             // When trimming, the output length equals DurationSeconds, so that value is the
-            // progress total. Otherwise ffprobe supplies it. A total of 0 means the length is
-            // unknown, and no progress is reported.
-            var total = options.DurationSeconds > 0 ? options.DurationSeconds : await ProbeDurationAsync(ffmpeg, inputPath, cancellationToken);
+            // progress total. Otherwise ffprobe supplies the source length, less the start. A total
+            // of 0 or below means the length is unknown, and no progress is reported.
+            var total = options.DurationSeconds > 0 ? options.DurationSeconds : await ProbeDurationAsync(ffmpeg, inputPath, cancellationToken) - options.StartSeconds;
             await runner(ffmpeg, BuildArguments(inputPath, outputPath, options),
                 ratio =>
                 {

@@ -39,10 +39,10 @@ public static class WindowsExplorerHelper
             }
             else
             {
-                // On other platforms nothing is launched, yet the call still returns true.
+                // On other platforms nothing is launched, so the call returns false.
                 var directory = Path.GetDirectoryName(filePath) ?? filePath;
                 Console.WriteLine($"[ExplorerHelper] Reveal request for: {filePath} in {directory}");
-                return true;
+                return false;
             }
         }
         catch (Exception ex)
