@@ -1,6 +1,6 @@
 namespace AIFileAssistant.Core.Services;
 
-/// <summary>要导出的“一页”PDF：来源 PDF 里的 0 起始页号 + 额外顺时针旋转角度</summary>
+/// <summary>要导出的“一页”PDF：来源 PDF 里的 1 起始页号 + 额外顺时针旋转角度</summary>
 public record PdfPagePlan(int SourceIndex, int Rotation = 0);
 
 /// <summary>PDF 通用操作结果</summary>
