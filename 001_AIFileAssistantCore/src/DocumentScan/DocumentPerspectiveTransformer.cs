@@ -48,13 +48,12 @@ public static class DocumentPerspectiveTransformer
         {
             for (int dx = 0; dx < destWidth; dx++)
             {
-                // w here is the numerator of the source x coordinate, not a weight.
-                double w = m[0] * dx + m[1] * dy + m[2];
+                double fx = m[0] * dx + m[1] * dy + m[2];
                 double fy = m[3] * dx + m[4] * dy + m[5];
                 double fw = m[6] * dx + m[7] * dy + 1;
                 // Where the projective denominator is near zero, the pixel is left as 0.
                 if (Math.Abs(fw) < 1e-9) continue;
-                outputArgb[dy * destWidth + dx] = Bilinear(image, w / fw, fy / fw);
+                outputArgb[dy * destWidth + dx] = Bilinear(image, fx / fw, fy / fw);
             }
         }
         return new RgbImage(destWidth, destHeight, outputArgb);
@@ -163,7 +162,7 @@ public static class DocumentPerspectiveTransformer
         // Original returns the same instance rather than a copy.
         if (mode == DocumentFilterMode.Original) return image;
         // 复制像素数组，避免修改原图。
-        var setedPixels = (int[])image.Argb.Clone();
+        var pixels = (int[])image.Argb.Clone();
         double LumaOf(int argb) =>
             0.299 * ((argb >> 16) & 0xff) + 0.587 * ((argb >> 8) & 0xff) + 0.114 * (argb & 0xff);
         // Contrast pivots around 127.5. With a factor of 1.3, 200 maps to about 221.75.
@@ -180,44 +179,44 @@ public static class DocumentPerspectiveTransformer
         {
             case DocumentFilterMode.Enhanced:
                 {
-                    for (int i = 0; i < setedPixels.Length; i++)
+                    for (int i = 0; i < pixels.Length; i++)
                     {
-                        int c = setedPixels[i];
+                        int c = pixels[i];
                         // Saturation, contrast and brightness are applied in that order;
                         // intermediate values may leave 0..255 until the final clamp.
                         int Adjust(int shift) => Math.Clamp((int)Brightness(
                             Contrast(Saturate((c >> shift) & 0xff, c, 1.1), 1.3), 0.04), 0, 255);
-                        setedPixels[i] = unchecked((int)0xff000000) | (Adjust(16) << 16) | (Adjust(8) << 8) | Adjust(0);
+                        pixels[i] = unchecked((int)0xff000000) | (Adjust(16) << 16) | (Adjust(8) << 8) | Adjust(0);
                     }
                     // Sharpening runs after the colour pass, on the already adjusted pixels, in
                     // place.
-                    ApplyUnsharpMask(image.Width, image.Height, setedPixels, radius: 1f, intensity: 0.5f);
+                    ApplyUnsharpMask(image.Width, image.Height, pixels, radius: 1f, intensity: 0.5f);
                     break;
                 }
             case DocumentFilterMode.BlackAndWhite:
                 {
-                    for (int i = 0; i < setedPixels.Length; i++)
+                    for (int i = 0; i < pixels.Length; i++)
                     {
-                        int luma = (int)LumaOf(setedPixels[i]);
+                        int luma = (int)LumaOf(pixels[i]);
                         // For example, luma 100 becomes about 79.4 after contrast 1.75, then 99.8
                         // after brightness, and truncates to 99.
                         int value = Math.Clamp((int)Brightness(Contrast(Math.Clamp(luma, 0, 255), 1.75), 0.08), 0, 255);
-                        setedPixels[i] = unchecked((int)0xff000000) | (value << 16) | (value << 8) | value;
+                        pixels[i] = unchecked((int)0xff000000) | (value << 16) | (value << 8) | value;
                     }
                     break;
                 }
             case DocumentFilterMode.Grayscale:
                 {
-                    for (int i = 0; i < setedPixels.Length; i++)
+                    for (int i = 0; i < pixels.Length; i++)
                     {
-                        int luma = (int)LumaOf(setedPixels[i]);
+                        int luma = (int)LumaOf(pixels[i]);
                         int value = Math.Clamp((int)Contrast(Math.Clamp(luma, 0, 255), 1.15), 0, 255);
-                        setedPixels[i] = unchecked((int)0xff000000) | (value << 16) | (value << 8) | value;
+                        pixels[i] = unchecked((int)0xff000000) | (value << 16) | (value << 8) | value;
                     }
                     break;
                 }
         }
-        return new RgbImage(image.Width, image.Height, setedPixels);
+        return new RgbImage(image.Width, image.Height, pixels);
     }
 
     /// <summary>

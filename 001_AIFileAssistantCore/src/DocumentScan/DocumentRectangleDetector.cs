@@ -40,9 +40,9 @@ namespace AIFileAssistant.Core.DocumentScan
                                            IReadOnlyList<DocumentQuad>? externalTextQuads = null)
         {
             contrastLevels ??= DefaultContrastLevels;
-            var cgWorking = GrayImage.DownscaleToMaxDim(gray, maxDim);
-            var candidates = CollectCandidates(cgWorking, contrastLevels);
-            return Evaluate(cgWorking, candidates, mode, externalTextQuads);
+            var workingGray = GrayImage.DownscaleToMaxDim(gray, maxDim);
+            var candidates = CollectCandidates(workingGray, contrastLevels);
+            return Evaluate(workingGray, candidates, mode, externalTextQuads);
         }
 
         /// <summary>
@@ -51,21 +51,21 @@ namespace AIFileAssistant.Core.DocumentScan
         /// segmentation pass on the original and on the first boost only. Each pass returns at most
         /// 24 candidates.
         /// </summary>
-        public static CandidateSet CollectCandidates(GrayImage cgWorking, float[] contrastLevels)
+        public static CandidateSet CollectCandidates(GrayImage workingGray, float[] contrastLevels)
         {
             var rects = new List<DocumentQuad>();
             var segmentation = new List<DocumentQuad>();
 
             // Foreground tier
-            rects.AddRange(QuadrangleExtractor.GeometricPass(cgWorking, 30f, 0.06, 24));
-            rects.AddRange(QuadrangleExtractor.GeometricPass(cgWorking, 45f, 0.06, 24));
+            rects.AddRange(QuadrangleExtractor.GeometricPass(workingGray, 30f, 0.06, 24));
+            rects.AddRange(QuadrangleExtractor.GeometricPass(workingGray, 45f, 0.06, 24));
 
             // Segmentation on the original
-            segmentation.AddRange(QuadrangleExtractor.SegmentationPass(cgWorking, 24, 0.08));
+            segmentation.AddRange(QuadrangleExtractor.SegmentationPass(workingGray, 24, 0.08));
 
             for (int level = 0; level < contrastLevels.Length; level++)
             {
-                var boosted = cgWorking.ContrastBoost(contrastLevels[level]);
+                var boosted = workingGray.ContrastBoost(contrastLevels[level]);
                 rects.AddRange(QuadrangleExtractor.GeometricPass(boosted, 35f, 0.06, 24));
                 // Every level feeds Rects; only the first feeds the segmentation tier.
                 if (level == 0)
@@ -78,15 +78,14 @@ namespace AIFileAssistant.Core.DocumentScan
         /// <summary>True when both opposite side pairs of a four-corner candidate are parallel within 0.25.</summary>
         public static bool IsPlausibleDocumentShape(DocumentQuad q)
         {
-            // Despite its name, this compares the horizontal offset of the left edge with that of
-            // the right edge; 0.25 is in the same units as the quad coordinates, so with
-            // normalized coordinates the two edges may lean apart by up to a quarter of the image
-            // width.
-            double topLeftToBottomLeft = Math.Abs(q.BottomLeft.X - q.TopLeft.X - (q.BottomRight.X - q.TopRight.X));
+            // Compares the horizontal offset of the left edge with that of the right edge; 0.25 is
+            // in the same units as the quad coordinates, so with normalized coordinates the two
+            // edges may lean apart by up to a quarter of the image width.
+            double sideLeanGap = Math.Abs(q.BottomLeft.X - q.TopLeft.X - (q.BottomRight.X - q.TopRight.X));
             // Compares the vertical rise of the top edge with that of the bottom edge under the
             // same 0.25 tolerance.
-            double leftEdgeToRightEdge = Math.Abs(q.TopRight.Y - q.TopLeft.Y - (q.BottomRight.Y - q.BottomLeft.Y));
-            return topLeftToBottomLeft <= 0.25 && leftEdgeToRightEdge <= 0.25;
+            double edgeRiseGap = Math.Abs(q.TopRight.Y - q.TopLeft.Y - (q.BottomRight.Y - q.BottomLeft.Y));
+            return sideLeanGap <= 0.25 && edgeRiseGap <= 0.25;
         }
 
         /// <summary>
@@ -138,11 +137,11 @@ namespace AIFileAssistant.Core.DocumentScan
                 : primary.MaxBy(Score)!.Clamped;
 
             // Row-band fallback derived from the band candidates
-            static (double l, double r) mx(DocumentQuad q) => (
+            static (double l, double r) XSpan(DocumentQuad q) => (
                 Math.Min(q.TopLeft.X, q.BottomLeft.X),
                 Math.Max(q.TopRight.X, q.BottomRight.X)
             );
-            static (double t, double b) my(DocumentQuad q) => (
+            static (double t, double b) YSpan(DocumentQuad q) => (
                 Math.Min(q.TopLeft.Y, q.TopRight.Y),
                 Math.Max(q.BottomLeft.Y, q.BottomRight.Y)
             );
@@ -167,15 +166,15 @@ namespace AIFileAssistant.Core.DocumentScan
                 // later candidate joins the first band it fits and never moves afterwards.
                 foreach (var c in soft.OrderByDescending(q => q.AreaRatio))
                 {
-                    var (l, r) = mx(c);
-                    var (t, b) = my(c);
+                    var (l, r) = XSpan(c);
+                    var (t, b) = YSpan(c);
                     bool placed = false;
                     foreach (var band in bands)
                     {
-                        var bandLeft = band.Min(q => mx(q).l);
-                        var bandRight = band.Max(q => mx(q).r);
-                        var bandTop = band.Min(q => my(q).t);
-                        var bandBottom = band.Max(q => my(q).b);
+                        var bandLeft = band.Min(q => XSpan(q).l);
+                        var bandRight = band.Max(q => XSpan(q).r);
+                        var bandTop = band.Min(q => YSpan(q).t);
+                        var bandBottom = band.Max(q => YSpan(q).b);
                         // Overlap is measured against the narrower span, so a short strip lying
                         // fully under a wide one gives a ratio of 1.0.
                         double overlap = Math.Min(r, bandRight) - Math.Max(l, bandLeft);
@@ -200,10 +199,10 @@ namespace AIFileAssistant.Core.DocumentScan
                 double bestFallbackScore = 0;
                 foreach (var band in bands)
                 {
-                    double bandLeft = band.Min(q => mx(q).l);
-                    double bandRight = band.Max(q => mx(q).r);
-                    double bandTop = band.Min(q => my(q).t);
-                    double bandBottom = band.Max(q => my(q).b);
+                    double bandLeft = band.Min(q => XSpan(q).l);
+                    double bandRight = band.Max(q => XSpan(q).r);
+                    double bandTop = band.Min(q => YSpan(q).t);
+                    double bandBottom = band.Max(q => YSpan(q).b);
                     // Corners take per-corner extreme Y values but shared band-wide X values, so
                     // the derived quad has vertical sides even when its members are tilted.
                     var derived = new DocumentQuad(
@@ -211,7 +210,7 @@ namespace AIFileAssistant.Core.DocumentScan
                         new DocPoint(bandRight, band.Min(q => q.TopRight.Y)),
                         new DocPoint(bandRight, band.Max(q => q.BottomRight.Y)),
                         new DocPoint(bandLeft, band.Max(q => q.BottomLeft.Y)));
-                    double widestBandCandidate = band.Max(q => mx(q).r - mx(q).l);
+                    double widestBandCandidate = band.Max(q => XSpan(q).r - XSpan(q).l);
                     // The width cap rejects bands whose union is more than 30% wider than their
                     // widest member. For example, members of widths 0.5 and 0.5 offset by 0.3 give
                     // a union of 0.8, which exceeds 0.65, so the band is rejected.
@@ -307,14 +306,14 @@ namespace AIFileAssistant.Core.DocumentScan
             var leftQ = new DocumentQuad(spread.TopLeft, topMid, botMid, spread.BottomLeft);
             var rightQ = new DocumentQuad(topMid, spread.TopRight, spread.BottomRight, botMid);
 
-            double DistLeft = leftQ.CentroidDist;
-            double DistRight = rightQ.CentroidDist;
+            double distLeft = leftQ.CentroidDist;
+            double distRight = rightQ.CentroidDist;
 
             // Within 0.03 the centroid distances count as equal and the larger page is taken; when
             // the areas are equal, the left page wins.
-            var result = (Math.Abs(DistLeft - DistRight) < 0.03)
+            var result = (Math.Abs(distLeft - distRight) < 0.03)
                 ? (leftQ.AreaRatio >= rightQ.AreaRatio ? leftQ : rightQ)
-                : (DistLeft < DistRight ? leftQ : rightQ);
+                : (distLeft < distRight ? leftQ : rightQ);
             return result.Clamped;
         }
 
@@ -342,8 +341,8 @@ namespace AIFileAssistant.Core.DocumentScan
                 // Boxes of 0.04 to 0.45 in width, at most 0.07 in height and at least twice as
                 // wide as tall pass; the 0.001 floor avoids dividing by a zero height.
                 if (width < 0.04 || width > 0.45 || height > 0.07 || width / Math.Max(height, 0.001) < 2) continue;
-                double my = (qT + qB) / 2.0;
-                if (my < T + (B - T) * 0.15 || my > T + (B - T) * 0.85) continue; // skip lines in the outer 15%
+                double midY = (qT + qB) / 2.0;
+                if (midY < T + (B - T) * 0.15 || midY > T + (B - T) * 0.85) continue; // skip lines in the outer 15%
                 // Clip the interval to the spread span.
                 double left = Math.Max(qL, L), right = Math.Min(qR, R);
                 if (right <= left) continue;
@@ -367,13 +366,13 @@ namespace AIFileAssistant.Core.DocumentScan
             }
             if (merged.Count < 2) return new List<double>();
 
-            double width1 = R - L;
+            double spreadWidth = R - L;
             var folds = new List<double>();
             for (int i = 0; i < merged.Count - 1; i++)
             {
                 // Each fold sits midway across the gap between neighbouring text columns.
                 double mid = (merged[i].right + merged[i + 1].left) / 2.0;
-                if (mid < L + width1 * 0.04 || mid > R - width1 * 0.04) continue;
+                if (mid < L + spreadWidth * 0.04 || mid > R - spreadWidth * 0.04) continue;
                 folds.Add(mid);
             }
             return folds;
@@ -382,7 +381,7 @@ namespace AIFileAssistant.Core.DocumentScan
         /// <summary>Per-column std profile over the spread for gutter arbitration.</summary>
         /// <remarks><paramref name="workingGray"/> is the working image sharing the coordinate space of the
         /// supplied quad.</remarks>
-        public static float[] GutterVarianceProfile(GrayImage workingGray, DocumentQuad spread, int samples = 512, int rows = 768)
+        public static float[]? GutterVarianceProfile(GrayImage workingGray, DocumentQuad spread, int samples = 512, int rows = 768)
             => workingGray.ColumnStdProfile(spread, samples, rows);
 
         /// <summary>Arbitrates among fold candidates using local-std profile minimum around each x.</summary>

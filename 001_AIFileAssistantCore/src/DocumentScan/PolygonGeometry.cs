@@ -167,23 +167,23 @@ public static class PolygonGeometry
             ex /= l; ey /= l;
             // This maps frame coordinates back to image space through the inverse of the rotation
             // above.
-            Point2D Inv(double y, double s) => new(y * ex - s * ey, y * ey + s * ex);
-            double minY = double.MaxValue, maxY = double.MinValue, minS = double.MaxValue, maxS = double.MinValue;
+            Point2D Inv(double along, double across) => new(along * ex - across * ey, along * ey + across * ex);
+            double minAlong = double.MaxValue, maxAlong = double.MinValue, minAcross = double.MaxValue, maxAcross = double.MinValue;
             foreach (var pt in hull)
             {
-                // This projects onto the edge direction (y) and its normal (s); the box is
+                // This projects onto the edge direction (along) and its normal (across); the box is
                 // axis-aligned in that rotated frame.
-                double y = pt.X * ex + pt.Y * ey, s = -pt.X * ey + pt.Y * ex;
-                if (y < minY) minY = y; if (y > maxY) maxY = y;
-                if (s < minS) minS = s; if (s > maxS) maxS = s;
+                double along = pt.X * ex + pt.Y * ey, across = -pt.X * ey + pt.Y * ex;
+                if (along < minAlong) minAlong = along; if (along > maxAlong) maxAlong = along;
+                if (across < minAcross) minAcross = across; if (across > maxAcross) maxAcross = across;
             }
             // Strictly smaller area wins, so on a tie the first edge found is kept.
-            double area = (maxY - minY) * (maxS - minS);
+            double area = (maxAlong - minAlong) * (maxAcross - minAcross);
             if (area < best)
             {
                 best = area;
-                var x00 = Inv(minY, minS); var x10 = Inv(maxY, minS);
-                var x11 = Inv(maxY, maxS); var x01 = Inv(minY, maxS);
+                var x00 = Inv(minAlong, minAcross); var x10 = Inv(maxAlong, minAcross);
+                var x11 = Inv(maxAlong, maxAcross); var x01 = Inv(minAlong, maxAcross);
                 bestQuad = ToDocumentQuad([x00, x10, x11, x01]);
             }
         }

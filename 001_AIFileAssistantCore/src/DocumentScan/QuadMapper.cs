@@ -5,7 +5,7 @@ public static class QuadMapper
 {
     public static List<(double X, double Y)> QuadToPixels(DocumentQuad quad, int width, int height) =>
         quad.Vertices()
-            .Select(p => ((double X, double Y))(Math.Round(p.X * width), Math.Round(p.Y * height)))
+            .Select(p => (Math.Round(p.X * width), Math.Round(p.Y * height)))
             .ToList();
 
     public static DocumentQuad RectToQuad(double left, double top, double right, double bottom, int width, int height)

@@ -2,7 +2,7 @@ namespace AIFileAssistant.Core.DocumentScan;
 
 /// <summary>
 /// VeryScanner-style quadrangle discovery WITHOUT EMGU/OpenCV. Two observation sources feed
-/// the same robust consensus path in <see cref="DocumentScanAnalyzer"/>:
+/// the same robust consensus path in <see cref="DocumentRectangleDetector"/>:
 ///  1. Geometric — Sobel edges + component hull + min-area rect (and Douglas–Peucker).
 ///  2. Segmentation — connected regions of an Otsu-scaled threshold → same geometry path.
 /// Vertices are returned normalized in [0,1] top-left; aspect via <see cref="DocumentQuad.AspectRatio"/>.
@@ -288,9 +288,9 @@ public static class QuadrangleExtractor
         for (var x = 1; x < w - 1; x++)
         {
             float p00 = img[x - 1, y - 1], p10 = img[x, y - 1], p20 = img[x + 1, y - 1];
-            float p01 = img[x - 1, y], p20c = img[x + 1, y];
+            float p01 = img[x - 1, y], p21 = img[x + 1, y];
             float p02 = img[x - 1, y + 1], p12 = img[x, y + 1], p22 = img[x + 1, y + 1];
-            var gx = p20 + 2f * p20c + p22 - (p00 + 2f * p01 + p02);
+            var gx = p20 + 2f * p21 + p22 - (p00 + 2f * p01 + p02);
             var gy = p02 + 2f * p12 + p22 - (p00 + 2f * p10 + p20);
             mag[y * w + x] = (float)Math.Sqrt(gx * gx + gy * gy);
         }

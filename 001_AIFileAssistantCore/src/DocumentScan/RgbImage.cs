@@ -39,7 +39,7 @@ public sealed class RgbImage
         int x0 = Math.Clamp((int)rect.X, 0, Width), y0 = Math.Clamp((int)rect.Y, 0, Height);
         int x1 = Math.Clamp((int)(rect.X + rect.W), x0, Width), y1 = Math.Clamp((int)(rect.Y + rect.H), y0, Height);
         for (int y = y0; y < y1; y++)
-            Array.Fill(Argb, color, y * Width + x0, (y * Width + x1) - (y * Width + x0));
+            Array.Fill(Argb, color, y * Width + x0, x1 - x0);
     }
 
     /// <summary>Rotates the image 90° clockwise; the result has width and height swapped.</summary>
