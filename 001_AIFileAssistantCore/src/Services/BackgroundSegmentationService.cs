@@ -116,17 +116,16 @@ public class BackgroundSegmentationService : IDisposable
             var session = GetSession();
             // Scaled straight to 320×320 whatever the aspect ratio; the mask is later stretched
             // back to the original size, which undoes the distortion.
-            using var resized320 = SkiaImage.Resize(bitmap, ModelInputSize, ModelInputSize, true);
-            var pixels = SkiaImage.ReadPixels(resized320);
+            using var resized = SkiaImage.Resize(bitmap, ModelInputSize, ModelInputSize, true);
+            var pixels = SkiaImage.ReadPixels(resized);
 
             var tensor = new DenseTensor<float>(new[] { 1, 3, ModelInputSize, ModelInputSize });
-            const int S = ModelInputSize;
-            for (int y = 0; y < S; y++)
+            for (int y = 0; y < ModelInputSize; y++)
             {
-                for (int x = 0; x < S; x++)
+                for (int x = 0; x < ModelInputSize; x++)
                 {
                     // Assumes ReadPixels returns row-major pixels of exactly 320×320.
-                    var p = pixels[y * S + x];
+                    var p = pixels[y * ModelInputSize + x];
                     tensor[0, 0, y, x] = (p.Red / 255f - Mean[0]) / Std[0];
                     tensor[0, 1, y, x] = (p.Green / 255f - Mean[1]) / Std[1];
                     tensor[0, 2, y, x] = (p.Blue / 255f - Mean[2]) / Std[2];
@@ -233,8 +232,8 @@ public class BackgroundSegmentationService : IDisposable
                 using var background = SkiaImage.Load(backgroundImagePath);
                 // The background is stretched to exactly the source's width and height before
                 // compositing.
-                using var colored = SkiaImage.Resize(background, source.Width, source.Height, true);
-                using var copy = SkiaImage.Copy(colored);
+                using var resizedBackground = SkiaImage.Resize(background, source.Width, source.Height, true);
+                using var copy = SkiaImage.Copy(resizedBackground);
                 SkiaImage.Composite(source, copy);
                 suffix = "_replaced";
                 var bgPath = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(inputPath) + suffix + ".png");

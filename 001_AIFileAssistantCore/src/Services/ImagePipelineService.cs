@@ -100,11 +100,11 @@ public class ImagePipelineService
                 var outPath = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(path) + "_compressed" + ext);
                 SkiaImage.Save(source, outPath, SkiaImage.FormatFor(ext), quality);
                 // 格式与尺寸未变时，压缩后若反而更大则保留原文件拷贝
-                var outLen = new FileInfo(path).Length;
+                var sourceLength = new FileInfo(path).Length;
                 // The size check runs against the source file on disk, not the decoded bitmap. If
                 // re-encoding in the same format at the same size didn't shrink it, the original
                 // bytes are copied over the output.
-                if (scaled is null && ext == Path.GetExtension(path).ToLowerInvariant() && new FileInfo(outPath).Length >= outLen)
+                if (scaled is null && ext == Path.GetExtension(path).ToLowerInvariant() && new FileInfo(outPath).Length >= sourceLength)
                 {
                     File.Copy(path, outPath, overwrite: true);
                 }

@@ -414,7 +414,7 @@ public class PdfToolkitService
 
             using var imageStream = new MemoryStream(overlayPng, writable: false);
             using var image = XImage.FromStream(imageStream);
-            foreach (var page in doc.Pages.Cast<PdfPage>())
+            foreach (var page in doc.Pages)
             {
                 // Append draws on top of the existing page content, so the watermark sits above
                 // the original.
@@ -475,7 +475,7 @@ public class PdfToolkitService
             // The source is opened without a password, so an already-encrypted input fails here.
             using var src = OpenForRead(inputPath, null, PdfDocumentOpenMode.Import);
             using var doc = new PdfDocument();
-            foreach (var page in src.Pages.Cast<PdfPage>()) doc.AddPage(page);
+            foreach (var page in src.Pages) doc.AddPage(page);
             doc.SecuritySettings.UserPassword = userPassword ?? "";
             // When no owner password is given, a random one is generated and never returned, so
             // the owner password cannot be recovered.
@@ -507,7 +507,7 @@ public class PdfToolkitService
             var doc = new PdfDocument();
             try
             {
-                foreach (var page in src.Pages.Cast<PdfPage>()) doc.AddPage(page);
+                foreach (var page in src.Pages) doc.AddPage(page);
                 EnsureDirectory(outputPath);
                 doc.Save(outputPath);
                 return PdfOperationResult.Ok(outputPath, doc.Pages.Count);
@@ -538,7 +538,7 @@ public class PdfToolkitService
             using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
             return false;
         }
-        catch (PdfSharp.Pdf.IO.PdfReaderException)
+        catch (PdfReaderException)
         {
             return true;
         }

@@ -241,8 +241,8 @@ public class StartupItemsService
                 bool isDisabled = filePath.EndsWith(DisabledSuffix, StringComparison.OrdinalIgnoreCase);
                 // The suffix is removed before taking the name, so "app.lnk.disabled" is shown as
                 // "app", the same as when enabled.
-                string fileNameWithoutDisabled = isDisabled ? filePath[..^DisabledSuffix.Length] : filePath;
-                string name = Path.GetFileNameWithoutExtension(fileNameWithoutDisabled);
+                string pathWithoutDisabled = isDisabled ? filePath[..^DisabledSuffix.Length] : filePath;
+                string name = Path.GetFileNameWithoutExtension(pathWithoutDisabled);
                 items.Add(new StartupItem(
                     Id: filePath,
                     Name: name,

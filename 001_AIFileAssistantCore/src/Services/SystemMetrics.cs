@@ -46,13 +46,13 @@ public static class SystemMetrics
         // Each delta falls to 0 if the counter went backwards, so a bad sample pair gives a low
         // reading rather than a wrapped huge value.
         ulong idle = current.Idle >= previous.Idle ? current.Idle - previous.Idle : 0;
-        long systemKernel = (long)(current.Kernel >= previous.Kernel ? current.Kernel - previous.Kernel : 0);
+        ulong kernel = current.Kernel >= previous.Kernel ? current.Kernel - previous.Kernel : 0;
         ulong user = current.User >= previous.User ? current.User - previous.User : 0;
 
         // Kernel time includes idle time, so kernel plus user is the whole elapsed CPU time and
         // idle is subtracted once. Example: kernel Δ 600, user Δ 400, idle Δ 700 gives total 1000,
         // busy 300, 30.0%.
-        ulong total = (ulong)systemKernel + user;
+        ulong total = kernel + user;
         // Two samples taken inside the same clock tick give total 0; returning 0 avoids dividing
         // by zero.
         if (total == 0)
@@ -109,11 +109,7 @@ public static class SystemMetrics
                 return null;
             }
 
-            ulong idle64 = ToUInt64(idle);
-            ulong kernel64 = ToUInt64(kernel);
-            ulong user64 = ToUInt64(user);
-
-            return new CpuTimeSample(idle64, kernel64, user64);
+            return new CpuTimeSample(ToUInt64(idle), ToUInt64(kernel), ToUInt64(user));
         }
         catch
         {

@@ -27,7 +27,7 @@ public record VideoConvertResult(
     long OutputBytes = 0);
 
 /// <summary>
-/// 视频转换服务（阶段 3）：以内置 FFmpeg 把视频转为 GIF / MP3 / WAV / M4A。
+/// 视频转换服务：以内置 FFmpeg 把视频转为 GIF / MP3 / WAV / M4A。
 /// 构建命令与进度解析为静态纯函数（ffmpeg 存在才走真实转换），ConvertAsync 由内部 Runner 注入便于测试。
 /// </summary>
 public class VideoConvertService
@@ -170,11 +170,11 @@ public class VideoConvertService
             // of 0 or below means the length is unknown, and no progress is reported.
             var total = options.DurationSeconds > 0 ? options.DurationSeconds : await ProbeDurationAsync(ffmpeg, inputPath, cancellationToken) - options.StartSeconds;
             await runner(ffmpeg, BuildArguments(inputPath, outputPath, options),
-                ratio =>
+                elapsedSeconds =>
                 {
-                    // The runner passes elapsed seconds, not a ratio. The ratio is computed here:
-                    // for example, 30 s of a 120 s total gives 0.25.
-                    if (total > 0) onProgress?.Invoke(Math.Clamp(ratio / total, 0, 1));
+                    // The runner passes elapsed seconds, and the ratio is computed here: for
+                    // example, 30 s of a 120 s total gives 0.25.
+                    if (total > 0) onProgress?.Invoke(Math.Clamp(elapsedSeconds / total, 0, 1));
                 }, cancellationToken);
             // ffmpeg can exit with code 0 without writing a file, for example when the source has
             // no stream of the wanted kind.

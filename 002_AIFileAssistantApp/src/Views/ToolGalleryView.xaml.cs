@@ -22,7 +22,7 @@ public partial class ToolGalleryView : UserControl
         {
             // Does nothing if the view is not in a window or the window's DataContext is not a
             // MainViewModel.
-            var vm = (Window.GetWindow(this) as Window)?.DataContext as MainViewModel;
+            var vm = Window.GetWindow(this)?.DataContext as MainViewModel;
             vm?.OpenToolCommand.Execute(tool);
         }
     }
