@@ -226,7 +226,7 @@ public static class SkiaImage
             for (int x = 0; x < width; x++)
             {
                 var c = pixels[y * width + x];
-                writer.Write([c.Blue, c.Green, c.Red, c.Alpha]);
+                writer.Write(c.Blue); writer.Write(c.Green); writer.Write(c.Red); writer.Write(c.Alpha);
             }
         }
         writer.Flush();
